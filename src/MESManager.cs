@@ -105,7 +105,7 @@ namespace MESManager
                         f.Seek(fs / 32 * i, SeekOrigin.Begin);
                         f.Read(arr, i * 32 * 1024, 32 * 1024);
                     }
-                    f.Seek(32 * 1024, SeekOrigin.End);
+                    f.Seek(-32 * 1024, SeekOrigin.End);
                     f.Read(arr, 1015808, 32 * 1024);
                 }
 

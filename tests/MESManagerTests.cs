@@ -129,6 +129,11 @@ namespace MESManager.Tests
             Write("big.ts", data);
             Assert.NotEqual(iesBefore, MESManager.GetHashFileName(ies));
             Assert.Equal(tsBefore, MESManager.GetHashFileName(ts));
+
+            // The last 32 KiB are sampled.
+            data[data.Length - 10] ^= 0xff;
+            Write("big.ts", data);
+            Assert.NotEqual(tsBefore, MESManager.GetHashFileName(ts));
         }
 
         [Fact]
