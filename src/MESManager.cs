@@ -53,17 +53,17 @@ namespace MESManager
         /// Result is 32 hex digits of MD5, then "1" or "0" for the .spi flag, then the size padded
         /// to 12 digits; a 5000 byte file with .spi gives the hash, "1", "000000005000".
         /// </summary>
-        private static String GetArrayHash(byte[] arr, long fs, bool spi)
+        private static String GetArrayHash(byte[] arr, long fileSize, bool spi)
         {
-            byte[] tmpArr = MD5.Create().ComputeHash(arr);
+            byte[] hash = MD5.Create().ComputeHash(arr);
             StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < tmpArr.Length; i++)
+            for (int i = 0; i < hash.Length; i++)
             {
-                sb.Append(tmpArr[i].ToString("x2"));
+                sb.Append(hash[i].ToString("x2"));
             }
             // The size is appended outside the hash, so equal samples of files with different
             // sizes still give different names.
-            return sb.ToString() + (spi ? "1" : "0") + fs.ToString("000000000000");
+            return sb.ToString() + (spi ? "1" : "0") + fileSize.ToString("000000000000");
         }
 
         public static string GetHashFileName(string File)
@@ -83,10 +83,10 @@ namespace MESManager
                 // Files up to 1 MiB are read whole; the unread tail of the buffer stays zero and
                 // is hashed too.
                 byte[] arr = new byte[1048576];
-                long fs = f.Length;
-                if (fs <= 1048576)
+                long fileSize = f.Length;
+                if (fileSize <= 1048576)
                 {
-                    f.Read(arr, 0, (int)fs);
+                    f.Read(arr, 0, (int)fileSize);
                 }
                 else
                 {
@@ -94,15 +94,15 @@ namespace MESManager
                     // skipped for them.
                     if (Path.GetExtension(File).ToLower() == ".ies")
                     {
-                        arr = new byte[fs];
-                        f.Read(arr, 0, (int)fs);
-                        return GetArrayHash(arr, fs, spi);
+                        arr = new byte[fileSize];
+                        f.Read(arr, 0, (int)fileSize);
+                        return GetArrayHash(arr, fileSize, spi);
                     }
                     // 31 blocks of 32 KiB at evenly spaced offsets fill the first 992 KiB of the
                     // buffer; the last block comes from the end.
                     for (int i = 0; i < 31; i++)
                     {
-                        f.Seek(fs / 32 * i, SeekOrigin.Begin);
+                        f.Seek(fileSize / 32 * i, SeekOrigin.Begin);
                         f.Read(arr, i * 32 * 1024, 32 * 1024);
                     }
                     f.Seek(-32 * 1024, SeekOrigin.End);
@@ -129,7 +129,7 @@ namespace MESManager
                     Array.Resize<byte>(ref arr, arr.Length + tmpArr1.Length);
                     Array.Copy(tmpArr1, 0, arr, arr.Length - tmpArr1.Length, tmpArr1.Length);
                 }
-                return GetArrayHash(arr, fs, spi);
+                return GetArrayHash(arr, fileSize, spi);
             }
             finally
             {
